@@ -1,0 +1,349 @@
+using SelsaNix.WebServiceCommunications.ZaldenorCenterClientService;
+using System.Xml.Serialization;
+using System;
+using System.IO;
+using System.Collections;
+using System.Drawing;
+using System.Xml;
+using System.Text;
+using Zaldenor.Crypt;
+
+namespace SelsaNix.XmlUtils {
+	/// <summary>
+	/// This class is an xml serializable collection of HostInformation.  Each
+	/// .apz file represents a connection.
+	/// </summary>
+	public partial class Connection : HostInfo {
+		private String path;
+		private static String passEnc=GetMachineInfo();
+		
+		private static String GetMachineInfo(){
+			String pass;
+			try{
+				pass = "zaldenor.client.enc." + Environment.UserDomainName + "." +
+					Environment.MachineName + "." + Environment.UserName;
+			}catch (PlatformNotSupportedException ex){
+				Console.WriteLine("User must have a version of windows without a domain name: "+ex);
+				pass="zaldenor.client.enc.." + Environment.MachineName + "." + Environment.UserName;
+			}
+			return pass;
+		}
+
+		private static String GetPerProductMachineInfo(String pKey){
+			String pass;
+			try{
+				pass = pKey+".zaldenor.client.enc." + Environment.UserDomainName + "." +
+					Environment.MachineName + "." + Environment.UserName;
+			}catch (PlatformNotSupportedException ex){
+				Console.WriteLine("User must have a version of windows without a domain name: "+ex);
+				pass= pKey+".zaldenor.client.enc.." + Environment.MachineName + "." + Environment.UserName;
+			}
+			return pass;
+		}
+		
+		public String[] WatchDirectories{
+			get{
+				return this.watchDirs;
+			}
+			set{
+				this.watchDirs=value;
+			}
+		}
+
+		public String[] WatchExtensions{
+			get{
+				return this.watchExtensions;
+			}
+			set{
+				watchExtensions=value;
+			}
+		}
+
+		public void AddWatchDirectory(String watch){
+			lock(changeLocker){
+				String[] watched = new String[watchDirs.Length+1];
+				watched[watched.Length-1]=watch;
+				System.Array.Copy(watchDirs, 0, watched, 0, watchDirs.Length);
+				watchDirs=watched;
+			}
+		}
+
+		public void RemoveWatchDirectory(String watch){
+			lock(changeLocker){
+				ArrayList arr = new ArrayList(watchDirs);
+				arr.Remove(watch);
+				watchDirs= (String[])arr.ToArray(typeof(String));
+			}
+		}
+
+		public void AddWatchExtension(String ext){
+			lock(changeLocker){
+				String[] exts = new String[watchExtensions.Length+1];
+				exts[exts.Length-1]=ext;
+				System.Array.Copy(watchExtensions, 0, exts, 0, watchExtensions.Length);
+				watchExtensions=exts;
+			}
+		}
+
+		public void RemoveWatchExtension(String ext){
+			lock(changeLocker){
+				ArrayList arr = new ArrayList(watchExtensions);
+				arr.Remove(ext);
+				watchExtensions= (String[])arr.ToArray(typeof(String));
+			}
+		}
+
+		public void SerializeInstance(){
+			Serialize(this, path);
+		}
+
+		public static void Serialize(Connection c, String path){
+			String oldVerification;
+			lock(c.changeLocker){
+				oldVerification=c.Validation;
+				if (!c.RememberPassword && oldVerification!=null){
+					c.Validation="";					
+				}
+				try{
+					c.ProductKey=c.ProductKey.ToUpper();
+					XmlSerializer serialize = new XmlSerializer(typeof(Connection));
+					TextWriter writer = new StreamWriter(path);
+					serialize.Serialize(writer, c);
+					writer.Close();
+				}catch (Exception ex){
+					Console.WriteLine("Error serializing apz: "+ex);
+				}finally{
+					if (!c.RememberPassword && oldVerification!=null){
+						c.Validation=oldVerification;
+					}
+				}
+			}
+		}
+
+		public Connection ReloadConnectionInfoIntoNewInstance(){
+			return Deserialize(path);
+		}
+
+		/// <summary>
+		/// Read a Connection from path.
+		/// </summary>
+		/// <param name="path">The path to an apz file</param>
+		public static Connection Deserialize(String path){
+			XmlSerializer serialize = new XmlSerializer(typeof(Connection));
+			serialize.UnknownAttribute+=new XmlAttributeEventHandler(x_UnknownAttribute);
+			serialize.UnknownNode+=new XmlNodeEventHandler(x_UnknownNode);
+			serialize.UnknownElement+=new XmlElementEventHandler(x_UnknownElement);
+			FileStream strm = new FileStream(path, FileMode.Open, 
+			                       FileAccess.Read,FileShare.Read);
+			Connection conn=(Connection)serialize.Deserialize(strm);
+			strm.Close();
+			conn.ProductKey=conn.ProductKey.ToUpper();
+			conn.path=path;
+			return conn;
+		}
+		
+		private static Address GetAddressFromXML(XmlElement elem){
+			StringBuilder builder = new StringBuilder();
+			StringWriter writer = new StringWriter(builder);
+			elem.WriteTo(new XmlTextWriter(writer));
+			XmlTextReader reader2 = new XmlTextReader(new StringReader(builder.ToString()));
+			XmlSerializer addressSerializer = new XmlSerializer(typeof(Address));
+			addressSerializer.UnknownElement+=new XmlElementEventHandler(addressSerializer_UnknownElement);
+			Address addr = (Address)addressSerializer.Deserialize(reader2);
+			return addr;
+		}
+
+		private static void x_UnknownAttribute(object sender, XmlAttributeEventArgs e){
+			Console.WriteLine("An unknown attribute was found in the Connection's .APZ file - ignoring it.");
+		}
+
+		private static void x_UnknownNode(object sender, XmlNodeEventArgs e){
+			Console.WriteLine("An unknown node was found in the Connection's .APZ file - ignoring it.");
+		}
+
+		private static void addressSerializer_UnknownElement(object sender, XmlElementEventArgs e){
+			switch (e.Element.Name){
+				case "Host":
+					Console.WriteLine("Replacing host for  "+e.Element.InnerText);
+					((Address)e.ObjectBeingDeserialized).Host=e.Element.InnerText;
+					break;
+				case "Port":
+					Console.WriteLine("Replacing port for  "+e.Element.InnerText);
+					((Address)e.ObjectBeingDeserialized).Port=int.Parse(e.Element.InnerText);
+					break;
+				case "SecurePort":
+					Console.WriteLine("Replacing secure port for  "+e.Element.InnerText);
+					((Address)e.ObjectBeingDeserialized).SecurePort=int.Parse(e.Element.InnerText);
+					break;
+				case "Priority":
+					Console.WriteLine("Replacing priority for  "+e.Element.InnerText);
+					((Address)e.ObjectBeingDeserialized).Priority=int.Parse(e.Element.InnerText);
+					break;
+				default:
+					Console.WriteLine("An unknown element "+e.Element.Name+" was found in the Address element on Connection's.APZ file - ignoring it.");
+					break;
+			}
+		}
+
+
+		/// <summary>
+		/// The information describing which folders to watch.
+		/// </summary>
+		private String[] watchDirs;
+		private String[] watchExtensions;
+
+		public String User;
+		public Point WindowLocation;
+		public Size WindowSize;
+		public bool WindowMaximized;
+
+		[XmlIgnore]
+		public bool RememberPassword;
+		
+		private String password;
+		//"" = clear password
+		//null = nothing
+		//some-string = encrypted password
+		
+		private String lastAddressName;
+		private int lastProxy;
+		private Address permAddress;
+
+		public Address PreferredAddress{
+			get{
+				return permAddress;
+			}
+			set{
+				permAddress=value;
+			}
+		}
+		public int LastProxy{
+			get{
+				return lastProxy;
+			}
+			set{
+				this.lastProxy=value;
+			}
+		}
+		public String LastAddressName{
+			get{
+				return lastAddressName;
+			}
+			set{
+				lastAddressName=value;
+			}
+		}
+
+		public String Validation{
+			get{
+				lock(changeLocker){
+					return password;
+				}
+			}
+			set{
+				lock(changeLocker){
+					password=value;
+					
+				}
+			}
+		}
+		
+		/// <summary>
+		/// A lock object that prevents the serialize and addwatchdir from interferring with eachother.
+		/// </summary>
+		private Object changeLocker = new Object();
+		
+		/// <summary>
+		/// This configuration option is not serialized by C#!  Use with care.  You must deserialize
+		/// and serialize in a locked context to manipulate it.
+		/// This password is in clear text
+		/// </summary>
+		[XmlIgnore]
+		public String Password{
+			get{
+				try{
+					if (Validation!=null && "".Equals(Validation.Trim())){
+						return "";
+					}else if (Validation!=null){
+						try{
+							return CryptDecrypt.DecryptAES(this.Validation, GetPerProductMachineInfo(ProductKey));
+						}catch (Exception ex2){
+							Console.WriteLine("Error reading validation, trying another validation: "+ex2);
+							//is it encrypted useing a machine specific method
+							String cryptPass = CryptDecrypt.DecryptAES(this.Validation, Connection.passEnc);
+							this.Password=cryptPass;
+							return cryptPass;
+						}
+					}else{
+						return null;
+					}
+				}catch (Exception ex2){
+					Console.WriteLine("Could not decrypt password, baddddd! "+ex2);
+					return "";
+				}
+			}
+			set{
+				if (value!=null && !"".Equals(value.Trim())){
+					Console.WriteLine("Set new validation for "+ProductKey);
+					this.Validation=CryptDecrypt.crossLanguageEncrypt(value, Connection.GetFixedLengthBytesFromString(ProductKey+Environment.MachineName,24), GetFixedLengthBytesFromString(Environment.UserName,8));
+				}
+			}
+		}
+		private static byte[] GetFixedLengthBytesFromString(String text, int len){
+			byte[] encoded = ASCIIEncoding.ASCII.GetBytes(text);
+			while(encoded.Length<len){
+				int curIndex=0;
+				byte[] newEnc = new byte[len];
+				//copy old to beginning
+				System.Array.Copy(encoded,0,newEnc,0,encoded.Length);
+				curIndex+=encoded.Length;
+				//how much more can we put in at the very end?
+				int endDif = newEnc.Length-encoded.Length;
+				if (endDif>encoded.Length){
+					endDif=encoded.Length;
+				}
+				System.Array.Copy(encoded,0,newEnc,encoded.Length,endDif);
+				curIndex+=endDif;
+				encoded=new byte[curIndex];
+				System.Array.Copy(newEnc, 0, encoded, 0, encoded.Length);
+			}
+			if (encoded.Length>len){
+				byte[] myenc = new byte[len];
+				System.Array.Copy(encoded,0,myenc,0,len);
+				encoded=myenc;
+			}
+			return encoded;
+		}
+		
+		/// <summary>
+		/// The path to the file which was used to construct this host
+		/// information
+		/// </summary>
+		[XmlIgnore]
+		public String Path{
+			get{
+				return this.path;
+			}	
+		}
+		
+		/// <summary>
+		/// Create a host info given an host connection and a path
+		/// </summary>
+		/// <param name="info"></param>
+		/// <param name="path"></param>
+		/// <returns></returns>
+		public static Connection Create(HostInfo info, String path){
+			Connection c = new Connection();
+			c.Addresses=info.Addresses;
+			c.AppHandle=info.AppHandle;
+			c.Application=info.Application;
+			c.Name=info.Name;
+			c.Offset=info.Offset;
+			c.ProductKey=info.ProductKey;
+			c.SplashDelay=info.SplashDelay;
+			c.SystemAppId=info.SystemAppId;
+			c.path=path;
+			return c;
+		}
+	}
+}
