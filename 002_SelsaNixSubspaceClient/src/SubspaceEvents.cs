@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using log4net;
+using Zaldenor.Common.SubspaceClient;
 
 namespace SelsaNix.SubspaceClient {
 	/// <summary>

@@ -11,6 +11,8 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Web;
 using log4net;
+using SelsaNix.SubspaceClient;
+using Properties = SelsaNix.SubspaceClient.Properties;
 
 namespace Zaldenor.Common.SubspaceClient
 {

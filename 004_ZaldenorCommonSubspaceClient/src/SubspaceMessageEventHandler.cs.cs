@@ -1,3 +1,5 @@
+using SelsaNix.SubspaceClient;
+
 namespace Zaldenor.Common.SubspaceClient {
     /// <summary>
     /// Same signature as HandleMessage, so it can be subscribed directly.

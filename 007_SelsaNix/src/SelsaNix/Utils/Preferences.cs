@@ -143,6 +143,21 @@ namespace SelsaNix.Utils
 				return defaultValue;
 			}
 		}
+		public static string Get(string key, string defaultValue)
+		{
+			lock(locker)
+			{
+				string value = Get(key);
+				if (value != null)
+				{
+					return value;
+				}
+
+				Set(key, defaultValue);
+
+				return defaultValue;
+			}
+		}
 
 		public static string Get(string key)
 		{

@@ -161,6 +161,26 @@ namespace SelsaNix.XmlUtils {
 			Console.WriteLine("An unknown node was found in the Connection's .APZ file - ignoring it.");
 		}
 
+		/// <summary>
+		/// An .apz written before the web service namespace holds Addresses and the elements of an
+		/// Address without it, so the serializer reports them here; they are read the old way.
+		/// </summary>
+		private static void x_UnknownElement(object sender, XmlElementEventArgs e){
+			if (e.ObjectBeingDeserialized is Address){
+				addressSerializer_UnknownElement(sender, e);
+			}else if (e.Element.Name=="Addresses" && e.ObjectBeingDeserialized is Connection){
+				ArrayList addresses = new ArrayList();
+				foreach (XmlNode node in e.Element.ChildNodes){
+					if (node is XmlElement){
+						addresses.Add(GetAddressFromXML((XmlElement)node));
+					}
+				}
+				((Connection)e.ObjectBeingDeserialized).Addresses=(Address[])addresses.ToArray(typeof(Address));
+			}else{
+				Console.WriteLine("An unknown element "+e.Element.Name+" was found in the Connection's .APZ file - ignoring it.");
+			}
+		}
+
 		private static void addressSerializer_UnknownElement(object sender, XmlElementEventArgs e){
 			switch (e.Element.Name){
 				case "Host":
@@ -285,36 +305,10 @@ namespace SelsaNix.XmlUtils {
 			set{
 				if (value!=null && !"".Equals(value.Trim())){
 					Console.WriteLine("Set new validation for "+ProductKey);
-					this.Validation=CryptDecrypt.crossLanguageEncrypt(value, Connection.GetFixedLengthBytesFromString(ProductKey+Environment.MachineName,24), GetFixedLengthBytesFromString(Environment.UserName,8));
+					this.Validation=CryptDecrypt.crossLanguageEncrypt(value, CryptDecrypt.GetFixedLengthBytesFromString(ProductKey+Environment.MachineName,24), CryptDecrypt.GetFixedLengthBytesFromString(Environment.UserName,8));
 				}
 			}
 		}
-		private static byte[] GetFixedLengthBytesFromString(String text, int len){
-			byte[] encoded = ASCIIEncoding.ASCII.GetBytes(text);
-			while(encoded.Length<len){
-				int curIndex=0;
-				byte[] newEnc = new byte[len];
-				//copy old to beginning
-				System.Array.Copy(encoded,0,newEnc,0,encoded.Length);
-				curIndex+=encoded.Length;
-				//how much more can we put in at the very end?
-				int endDif = newEnc.Length-encoded.Length;
-				if (endDif>encoded.Length){
-					endDif=encoded.Length;
-				}
-				System.Array.Copy(encoded,0,newEnc,encoded.Length,endDif);
-				curIndex+=endDif;
-				encoded=new byte[curIndex];
-				System.Array.Copy(newEnc, 0, encoded, 0, encoded.Length);
-			}
-			if (encoded.Length>len){
-				byte[] myenc = new byte[len];
-				System.Array.Copy(encoded,0,myenc,0,len);
-				encoded=myenc;
-			}
-			return encoded;
-		}
-		
 		/// <summary>
 		/// The path to the file which was used to construct this host
 		/// information

@@ -246,6 +246,36 @@ namespace Zaldenor.Crypt
 			return dec_str;
 		}// crossLanguageDecrypt 
 
+		/// <summary>
+		/// The ASCII bytes of text, repeated or cut to exactly len bytes: a key or IV for
+		/// crossLanguageEncrypt and crossLanguageDecrypt.
+		/// </summary>
+		public static byte[] GetFixedLengthBytesFromString(String text, int len){
+			byte[] encoded = ASCIIEncoding.ASCII.GetBytes(text);
+			while(encoded.Length<len){
+				int curIndex=0;
+				byte[] newEnc = new byte[len];
+				//copy old to beginning
+				System.Array.Copy(encoded,0,newEnc,0,encoded.Length);
+				curIndex+=encoded.Length;
+				//how much more can we put in at the very end?
+				int endDif = newEnc.Length-encoded.Length;
+				if (endDif>encoded.Length){
+					endDif=encoded.Length;
+				}
+				System.Array.Copy(encoded,0,newEnc,encoded.Length,endDif);
+				curIndex+=endDif;
+				encoded=new byte[curIndex];
+				System.Array.Copy(newEnc, 0, encoded, 0, encoded.Length);
+			}
+			if (encoded.Length>len){
+				byte[] myenc = new byte[len];
+				System.Array.Copy(encoded,0,myenc,0,len);
+				encoded=myenc;
+			}
+			return encoded;
+		}
+
 
 
 	}// class CryptDecrypt
