@@ -13,4 +13,12 @@ fi
 mkdir -p /usr/share/zaldenor/client
 export MONO_IOMAP=all
 
+# The stand-in servers of stubs/ for the tests, stopped when this script ends.
+port=${STUBS_PORT:-18930}
+python3 stubs/server.py "$port" 2>stubs/server.log &
+server=$!
+trap 'kill $server' EXIT
+export STUBS_URL="http://127.0.0.1:$port/"
+for i in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
+
 dotnet test tests/SelsaNix.Tests.csproj

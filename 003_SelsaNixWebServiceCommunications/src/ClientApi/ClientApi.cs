@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
 using SelsaNix.Models;
+using SelsaNix.Utils;
 using log4net;
 using Newtonsoft.Json;
 using Polly;
@@ -34,8 +35,9 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
 
         private ClientApi()
         {
-            _authBaseUrl = "https://api.center.example/misc/";
-            _baseUrl = "https://api.center.example/client/";
+            string apiRoot = Preferences.Get("center.api.url", "https://api.center.example/");
+            _authBaseUrl = apiRoot + "misc/";
+            _baseUrl = apiRoot + "client/";
             _authToken = GetValidToken();
         }
 
