@@ -237,7 +237,7 @@ namespace SelsaNix.SubspaceClient {
 					versionJson.Add("Command", Commands.Version.ToString());
 					versionJson.Add(Commands.Version.ToString(), SubspaceVersion);
 					postItems.Add(new SimplePostItem("Value", JsonConvert.SerializeObject(versionJson)));	
-					post.PostData(ServerURL + transmissionPath, false, postItems);
+					post.PostData(ServerURL + transmissionPath, false, postItems).Close();
 					shouldSendVersion = true;
 				}				
 				catch (Exception e)
@@ -374,7 +374,7 @@ namespace SelsaNix.SubspaceClient {
 					log.Info("JSON:"+JsonConvert.SerializeObject(json));
 
 					postItems.Add(new SimplePostItem("Value", JsonConvert.SerializeObject(json)));	
-					post.PostData( ServerURL+transmissionPath, true, postItems);
+					post.PostData( ServerURL+transmissionPath, true, postItems).Close();
 					
 					transmitted=true;
 				} catch (IOException e) {
@@ -425,7 +425,7 @@ namespace SelsaNix.SubspaceClient {
 					log.Info("JSON:" + JsonConvert.SerializeObject(json));
 
 					postItems.Add(new SimplePostItem("Value", JsonConvert.SerializeObject(json)));
-					post.PostData(ServerURL + transmissionPath, false, postItems);
+					post.PostData(ServerURL + transmissionPath, false, postItems).Close();
 
 					transmitted = true;
 				}
