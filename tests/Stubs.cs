@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using SelsaNix.Models;
 using SelsaNix.Utils;
 
@@ -10,6 +11,14 @@ namespace SelsaNix.Tests
     internal static class Stubs
     {
         public static readonly Uri Url = new Uri(Environment.GetEnvironmentVariable("STUBS_URL") ?? "http://127.0.0.1:18930/");
+
+        static Stubs()
+        {
+            // The Center, the host and the Subspace relay are one address here, where they are three
+            // for the client; the relay's long polls would otherwise take the two connections that a
+            // process opens to an address by default.
+            ServicePointManager.DefaultConnectionLimit = 50;
+        }
 
         public static Address Address
         {
