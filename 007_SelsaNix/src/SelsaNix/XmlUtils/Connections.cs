@@ -286,6 +286,11 @@ namespace SelsaNix.XmlUtils {
 						return "";
 					}else if (Validation!=null){
 						try{
+							return CryptDecrypt.crossLanguageDecrypt(this.Validation, CryptDecrypt.GetFixedLengthBytesFromString(ProductKey+Environment.MachineName,24), CryptDecrypt.GetFixedLengthBytesFromString(Environment.UserName,8));
+						}catch (Exception ex1){
+							Console.WriteLine("Validation is not in the current form, trying the older ones: "+ex1);
+						}
+						try{
 							return CryptDecrypt.DecryptAES(this.Validation, GetPerProductMachineInfo(ProductKey));
 						}catch (Exception ex2){
 							Console.WriteLine("Error reading validation, trying another validation: "+ex2);
