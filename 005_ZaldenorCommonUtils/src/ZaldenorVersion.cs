@@ -24,8 +24,8 @@ namespace Zaldenor.Common.Utils
 		
 		public static ZaldenorVersion GetVersion(string ver)
 		{
-			Regex p4 = new Regex(@"^([0-9])+\.([0-9])+\.([0-9]+)\.([0-9]+)$");
-			Regex p3 = new Regex(@"^([0-9])+\.([0-9])+\.([0-9]+)$");
+			Regex p4 = new Regex(@"^([0-9]+)\.([0-9]+)\.([0-9]+)\.([0-9]+)$");
+			Regex p3 = new Regex(@"^([0-9]+)\.([0-9]+)\.([0-9]+)$");
 			
 			Match m4 = p4.Match(ver.Trim());
 			Match m3 = p3.Match(ver.Trim());
