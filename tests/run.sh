@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-packages="mono-devel libmono-system-web-services4.0-cil libmono-system-windows-forms4.0-cil"
+packages="mono-devel libmono-system-web-services4.0-cil libmono-system-windows-forms4.0-cil busybox sudo net-tools"
 if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends $packages
@@ -12,6 +12,8 @@ fi
 # The data folder that the installer creates; MONO_IOMAP maps the library's \ paths onto it.
 mkdir -p /usr/share/zaldenor/client
 export MONO_IOMAP=all
+# A classic-format ifconfig first on PATH, and the stand-in of the appliance's changeip.sh.
+export PATH="$PWD/stubs/bin:$PATH" ZALDENOR_DIR="$PWD/stubs"
 
 # The stand-in servers of stubs/ for the tests, stopped when this script ends.
 port=${STUBS_PORT:-18930}
