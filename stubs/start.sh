@@ -20,3 +20,4 @@ server=$!
 trap 'kill $server' EXIT
 export STUBS_URL="http://127.0.0.1:$port/"
 for i in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
+kill -0 $server 2>/dev/null || { cat stubs/server.log; exit 1; }
