@@ -72,10 +72,9 @@ namespace SelsaNix.SubspaceClient
 					} catch (Exception e) {
 						log.Info("Error processing queue.", e);
 					}
-					finally
-					{
-						Monitor.Wait(responses);
-					}
+					// Not in a finally block: Mono aborts background threads at exit, and a thread
+					// waiting inside a finally block cannot be aborted, so the process never ended.
+					Monitor.Wait(responses);
 				}
 			}
 		}
