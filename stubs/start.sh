@@ -15,9 +15,11 @@ export MONO_IOMAP=all
 export PATH="$PWD/stubs/bin:$PATH" ZALDENOR_DIR="$PWD/stubs"
 
 port=${STUBS_PORT:-18930}
-python3 stubs/server.py "$port" 2>stubs/server.log &
+python3 stubs/server.py "$port" >stubs/server.log 2>&1 &
 server=$!
 trap 'kill $server' EXIT
 export STUBS_URL="http://127.0.0.1:$port/"
-for i in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
-kill -0 $server 2>/dev/null || { cat stubs/server.log; exit 1; }
+until grep -q "^stand-in servers on" stubs/server.log; do
+    kill -0 $server 2>/dev/null || { cat stubs/server.log; exit 1; }
+    sleep 0.1
+done
