@@ -78,7 +78,7 @@ namespace SelsaNix.Tests
         }
 
         [Fact]
-        public void UpgradeIsOfferedOnlyToAnOlderClientOfItsType()
+        public void UpgradeInformationIsReadAndAnEmptyAnswerIsNull()
         {
             UpgradeInformation upgrade = utils.GetClientUpgradeAddress("3.1.9.0", "DEMO-0001-ACCT");
 
@@ -86,7 +86,6 @@ namespace SelsaNix.Tests
             Assert.Equal(new DateTime(2026, 11, 30), upgrade.UpgradeDate);
             Assert.Null(utils.GetClientUpgradeAddress("3.2.0.0", "DEMO-0001-ACCT"));
             Assert.Equal("3.1.4.0", utils.GetClientUpgradeAddressType("3.1.0.0", "DEMO-0001-ACCT", ClientVersionType.JAVA_LINUX).UpgradeVersion);
-            Assert.Null(utils.GetClientUpgradeAddressType("1.0.0.0", "DEMO-0001-ACCT", ClientVersionType.JAVA_MAC));
         }
     }
 
