@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using SelsaNix.Models;
 using SelsaNix.Utils;
+using Zaldenor.Crypt;
 using Xunit;
 
 namespace SelsaNix.Tests
@@ -30,6 +32,33 @@ namespace SelsaNix.Tests
             Assert.NotNull(loaded.UserInfo.Validation);
             Assert.DoesNotContain("s3cret", File.ReadAllText(Preferences.APZ_DIRECTORY + "J5-REMEMBER.apz"));
             Assert.Equal("s3cret", loaded.UserInfo.Password);
+            Assert.NotEqual("s3cret", DecryptWithTheKeyOfItsNames(loaded.UserInfo.Validation, "J5-REMEMBER"));
+        }
+
+        private static string DecryptWithTheKeyOfItsNames(string validation, string productKey)
+        {
+            try
+            {
+                return CryptDecrypt.crossLanguageDecrypt(validation, CryptDecrypt.GetFixedLengthBytesFromString(productKey + Environment.MachineName, 24),
+                    CryptDecrypt.GetFixedLengthBytesFromString(Environment.UserName, 8));
+            }
+            catch (CryptographicException)
+            {
+                return null;
+            }
+        }
+
+        [Fact]
+        public void PasswordSavedWithTheKeyOfItsNamesStillLoads()
+        {
+            new Connection(true)
+            {
+                HostInfo = new HostInfo { ProductKey = "J5-OLDER", Name = "Accounts" },
+                UserInfo = new UserInfo { User = "alice", Validation = CryptDecrypt.crossLanguageEncrypt("s3cret",
+                    CryptDecrypt.GetFixedLengthBytesFromString("J5-OLDER" + Environment.MachineName, 24), CryptDecrypt.GetFixedLengthBytesFromString(Environment.UserName, 8)) }
+            }.Serialize();
+
+            Assert.Equal("s3cret", Connection.LoadCachedConnection("J5-OLDER").UserInfo.Password);
         }
 
         [Fact]

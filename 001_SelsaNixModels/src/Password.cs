@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using Zaldenor.Crypt;
 
 namespace SelsaNix.Models
@@ -29,14 +31,26 @@ namespace SelsaNix.Models
             _productKey = pKey;
         }
 
+        /// <summary>
+        /// Protected with the user's own key (the system's data protection), so the saved file
+        /// alone does not give the password away; EncKey binds it to the product key.
+        /// </summary>
         public string EncryptPassword(string input)
         {     
-            return CryptDecrypt.crossLanguageEncrypt(input, EncKey, EncIv);
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(input), EncKey, DataProtectionScope.CurrentUser));
         }
 
         public string DecryptValidation(string input)
         {            
-             return CryptDecrypt.crossLanguageDecrypt(input, EncKey, EncIv);
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(input), EncKey, DataProtectionScope.CurrentUser));
+            }
+            catch (CryptographicException)
+            {
+                // A validation saved before the data protection was used.
+                return CryptDecrypt.crossLanguageDecrypt(input, EncKey, EncIv);
+            }
         }
     }
 }
