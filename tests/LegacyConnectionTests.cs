@@ -18,11 +18,11 @@ namespace SelsaNix.Tests
             File.Delete(path);
         }
 
-        private Connection NewConnection()
+        private Connection NewConnection(string productKey = "DEMO-0001-ACCT")
         {
             HostInfo info = new HostInfo
             {
-                Name = "Accounts", ProductKey = "DEMO-0001-ACCT", Application = "Accounts", SystemAppId = Guid.NewGuid(),
+                Name = "Accounts", ProductKey = productKey, Application = "Accounts", SystemAppId = Guid.NewGuid(),
                 Addresses = new[] { new Address { Name = "local", Host = "127.0.0.1", Port = 8080, Priority = 10 } }
             };
             Connection connection = Connection.Create(info, path);
@@ -56,6 +56,14 @@ namespace SelsaNix.Tests
         }
 
         [Fact]
+        public void PasswordSetOnALowerCaseKeyReadsBackOnceSaved()
+        {
+            Connection.Serialize(NewConnection("demo-0001-acct"), path);
+
+            Assert.Equal("secret", Connection.Deserialize(path).Password);
+        }
+
+        [Fact]
         public void PasswordNotRememberedIsNotWritten()
         {
             Connection connection = NewConnection();
@@ -73,13 +81,13 @@ namespace SelsaNix.Tests
         public void PasswordWrittenTheOlderWayIsReadAndRewritten()
         {
             Connection connection = NewConnection();
-            connection.Validation = CryptDecrypt.EncryptAES("older", "zaldenor.client.enc." + Environment.UserDomainName + "." +
+            string older = CryptDecrypt.EncryptAES("older", "zaldenor.client.enc." + Environment.UserDomainName + "." +
                 Environment.MachineName + "." + Environment.UserName);
+            connection.Validation = older;
 
             Assert.Equal("older", connection.Password);
-            Assert.Equal("older", CryptDecrypt.crossLanguageDecrypt(connection.Validation,
-                CryptDecrypt.GetFixedLengthBytesFromString("DEMO-0001-ACCT" + Environment.MachineName, 24),
-                CryptDecrypt.GetFixedLengthBytesFromString(Environment.UserName, 8)));
+            Assert.NotEqual(older, connection.Validation);
+            Assert.Equal("older", connection.Password);
         }
 
         [Fact]

@@ -107,11 +107,12 @@ namespace SelsaNix.XmlUtils {
 				try{
 					c.ProductKey=c.ProductKey.ToUpper();
 					XmlSerializer serialize = new XmlSerializer(typeof(Connection));
-					TextWriter writer = new StreamWriter(path);
-					serialize.Serialize(writer, c);
-					writer.Close();
+					using (TextWriter writer = new StreamWriter(path)){
+						serialize.Serialize(writer, c);
+					}
 				}catch (Exception ex){
 					Console.WriteLine("Error serializing apz: "+ex);
+					throw;
 				}finally{
 					if (!c.RememberPassword && oldVerification!=null){
 						c.Validation=oldVerification;
@@ -133,10 +134,11 @@ namespace SelsaNix.XmlUtils {
 			serialize.UnknownAttribute+=new XmlAttributeEventHandler(x_UnknownAttribute);
 			serialize.UnknownNode+=new XmlNodeEventHandler(x_UnknownNode);
 			serialize.UnknownElement+=new XmlElementEventHandler(x_UnknownElement);
-			FileStream strm = new FileStream(path, FileMode.Open, 
-			                       FileAccess.Read,FileShare.Read);
-			Connection conn=(Connection)serialize.Deserialize(strm);
-			strm.Close();
+			Connection conn;
+			using (FileStream strm = new FileStream(path, FileMode.Open, 
+			                       FileAccess.Read,FileShare.Read)){
+				conn=(Connection)serialize.Deserialize(strm);
+			}
 			conn.ProductKey=conn.ProductKey.ToUpper();
 			conn.path=path;
 			return conn;
@@ -286,7 +288,7 @@ namespace SelsaNix.XmlUtils {
 						return "";
 					}else if (Validation!=null){
 						try{
-							return CryptDecrypt.crossLanguageDecrypt(this.Validation, CryptDecrypt.GetFixedLengthBytesFromString(ProductKey+Environment.MachineName,24), CryptDecrypt.GetFixedLengthBytesFromString(Environment.UserName,8));
+							return new global::SelsaNix.Models.Password(ProductKey.ToUpper()).DecryptValidation(this.Validation);
 						}catch (Exception ex1){
 							Console.WriteLine("Validation is not in the current form, trying the older ones: "+ex1);
 						}
@@ -310,7 +312,8 @@ namespace SelsaNix.XmlUtils {
 			set{
 				if (value!=null && !"".Equals(value.Trim())){
 					Console.WriteLine("Set new validation for "+ProductKey);
-					this.Validation=CryptDecrypt.crossLanguageEncrypt(value, CryptDecrypt.GetFixedLengthBytesFromString(ProductKey+Environment.MachineName,24), CryptDecrypt.GetFixedLengthBytesFromString(Environment.UserName,8));
+					// The key as Serialize writes it, so the password reads back once saved.
+					this.Validation=new global::SelsaNix.Models.Password(ProductKey.ToUpper()).EncryptPassword(value);
 				}
 			}
 		}
