@@ -52,6 +52,7 @@ namespace SelsaNix.Tests
             Assert.True(CryptDecrypt.CompareMD5Hashes(hash, CryptDecrypt.MD5HashValue("some data")));
             Assert.False(CryptDecrypt.CompareMD5Hashes(hash, CryptDecrypt.MD5HashValue("other data")));
             Assert.False(CryptDecrypt.CompareMD5Hashes(hash, new byte[4]));
+            Assert.NotEqual(CryptDecrypt.MD5HashString("ä"), CryptDecrypt.MD5HashString("ö"));
         }
     }
 }

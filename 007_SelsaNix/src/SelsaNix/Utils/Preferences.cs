@@ -270,10 +270,10 @@ namespace SelsaNix.Utils
 					{
 						return;
 					}  
-					prefs.Clear();
 					XmlElement preferences = xmlDoc.DocumentElement;
 					created = DateTime.ParseExact(preferences.Attributes["created"].Value, DATE_FORMAT, DateTimeFormatInfo.InvariantInfo);
 					modified = DateTime.ParseExact(preferences.Attributes["modified"].Value, DATE_FORMAT, DateTimeFormatInfo.InvariantInfo);
+					prefs.Clear();
 					foreach (XmlElement node in preferences) 
 					{
 						string key = node.Attributes["name"].Value; 

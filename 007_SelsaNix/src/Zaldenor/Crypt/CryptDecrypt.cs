@@ -34,8 +34,9 @@ namespace Zaldenor.Crypt
 			sb.Replace(@"HKEY_CLASSES_ROOT\","");
 			RegistryKey rk = Registry.ClassesRoot.OpenSubKey(sb.ToString(), true);
 			rk.DeleteSubKey("Control", false);
-			rk.OpenSubKey("InprocServer32", true);
-			rk.DeleteSubKey("CodeBase", false);
+			RegistryKey inprocServer32 = rk.OpenSubKey("InprocServer32", true);
+			inprocServer32.DeleteValue("CodeBase", false);
+			inprocServer32.Close();
 			rk.Close();
 		}
 
@@ -109,7 +110,7 @@ namespace Zaldenor.Crypt
 		/// </summary>
 		public static Byte[] MD5HashValue(string data)
 		{
-			return MD5HashValue(ASCIIEncoding.ASCII.GetBytes(data));
+			return MD5HashValue(Encoding.UTF8.GetBytes(data));
 		}
 		/// <summary>
 		/// Return the MD5 Hash in String format.
