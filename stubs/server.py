@@ -11,9 +11,10 @@ It stands in for:
 - the Subspace relay: Subspace/Transmission, Subspace/RelayStation, Subspace/WarpDrive.
 
 Every answer comes from the request and from data.json beside this file (users, product keys with
-their HostInfo and addresses, the client's newest versions); an address there without a Port is
-this server itself. Sessions, tokens and relayed messages live in memory; support mails are
-appended to mail.log beside this file.
+their HostInfo and addresses, the client's newest versions, how long a Center API token lasts); an
+address there without a Port is this server itself. Sessions, tokens and relayed messages live in
+memory; support mails are appended to mail.log beside this file. A host login is taken only as a
+POST, so that the password stays out of the URL.
 
 Usage: python3 stubs/server.py PORT
 """
@@ -24,6 +25,7 @@ import json
 import os
 import sys
 import threading
+import time
 import urllib.parse
 import uuid
 import xml.etree.ElementTree as ET
@@ -39,7 +41,7 @@ with open(os.path.join(HERE, "data.json")) as f:
     DATA = json.load(f)
 
 lock = threading.Condition()
-tokens = set()            # Center API bearer tokens handed out
+tokens = {}              # Center API bearer token -> the time it expires
 logins = {}               # host login cookie -> user
 sessions = {}             # GuestID -> GuestInfo (dict)
 queues = {}               # Subspace key -> list of values
@@ -123,7 +125,11 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.reply(404, "not found\n")
 
     def do_POST(self):
-        path = urllib.parse.urlsplit(self.path).path.lower()
+        url = urllib.parse.urlsplit(self.path)
+        path = url.path.lower()
+        if path.endswith("/userservicesjson.aspx"):
+            query = {k: v[0] for k, v in urllib.parse.parse_qs(url.query).items()}
+            return self.host_user(dict(query, **self.form()[0]))
         if path.endswith("/misc/rpc/gettoken"):
             return self.center_token()
         if path.endswith(".asmx"):
@@ -141,11 +147,11 @@ class Handler(http.server.BaseHTTPRequestHandler):
             return self.reply_json(401, {"message": "invalid user or password"})
         token = uuid.uuid4().hex
         with lock:
-            tokens.add(token)
+            tokens[token] = time.time() + DATA["center_api_token_seconds"]
         self.reply_json(200, {"token": token})
 
     def center_rows(self, table, query):
-        if self.headers.get("Authorization", "").replace("Bearer ", "", 1) not in tokens:
+        if tokens.get(self.headers.get("Authorization", "").replace("Bearer ", "", 1), 0) < time.time():
             return self.reply_json(401, {"message": "no valid token"})
         port = self.server.server_address[1]
         rows = []
@@ -238,6 +244,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def host_user(self, query):
         method, args = query.get("Method"), json.loads(query.get("json", "{}"))
         if method == "Login":
+            if self.command != "POST":
+                return self.reply_json(405, {"message": "a login is posted"})
             user = args.get("Username")
             if DATA["host_users"].get(user) != args.get("Password") or not args.get("Password"):
                 return self.reply_json(200, {"LoggedIn": False})

@@ -3,11 +3,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Services.Protocols;
+using Polly.CircuitBreaker;
 using SelsaNix.Models;
+using SelsaNix.Utils;
 using SelsaNix.WebServiceCommunications.ClientApi;
 using SelsaNix.WebServiceCommunications.HostJson;
 using SelsaNix.WebServiceCommunications.ZaldenorCenterClientService;
@@ -47,6 +50,36 @@ namespace SelsaNix.Tests
         {
             await Assert.ThrowsAsync<InvalidDataException>(() => ClientApiClient.GetAddressesForProductKey("NO-SUCH-KEY"));
             await Assert.ThrowsAsync<HttpListenerException>(() => ClientApiClient.GetHostInfoForProductKey("NO-SUCH-KEY"));
+        }
+
+        [Fact]
+        public async Task FailedTokenRequestIsMadeAgainAndAnExpiredTokenRenewed()
+        {
+            typeof(ClientApi).GetField("INSTANCE", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Preferences.Set("center.api.url", "http://127.0.0.1:" + HostFinderTests.ClosedPort() + "/");
+            await Assert.ThrowsAsync<AggregateException>(() => ClientApiClient.GetHostInfoForProductKey("DEMO-0001-ACCT"));
+            Stubs.UseCenterApi();
+
+            Assert.Equal("Accounts", (await ClientApiClient.GetHostInfoForProductKey("DEMO-0001-ACCT")).Name);
+            // The stand-in's tokens last two seconds.
+            Thread.Sleep(2500);
+            Assert.Equal("Accounts", (await ClientApiClient.GetHostInfoForProductKey("DEMO-0001-ACCT")).Name);
+        }
+
+        [Fact]
+        public async Task FailuresInARowOpenTheBreaker()
+        {
+            try
+            {
+                for (int i = 0; i < 5; i++)
+                    await Assert.ThrowsAnyAsync<Exception>(() => ClientApiClient.GetHostInfoForProductKey("NO-SUCH-KEY"));
+
+                await Assert.ThrowsAsync<BrokenCircuitException>(() => ClientApiClient.GetHostInfoForProductKey("DEMO-0001-ACCT"));
+            }
+            finally
+            {
+                ((ICircuitBreakerPolicy)typeof(ClientApi).GetField("RetryPolicy", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Reset();
+            }
         }
     }
 
@@ -93,7 +126,7 @@ namespace SelsaNix.Tests
     // so both cases sit in one class and hold whatever order they run in.
     public class HostFinderTests
     {
-        private static int ClosedPort()
+        internal static int ClosedPort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -115,6 +148,7 @@ namespace SelsaNix.Tests
 
             Assert.Equal("pong", service.IsHostRunning());
             Assert.Equal("live", new HostFinder().Address.Name);
+            Assert.Null(HostFinder.GetWorkingClientService(new[] { addresses[0] }));
         }
 
         [Fact]
@@ -139,6 +173,8 @@ namespace SelsaNix.Tests
                 Thread.Sleep(100);
             listener.Stop();
             Assert.True(HostFinder.FoundNewHost);
+            Assert.NotNull(HostFinder.GetWorkingClientService(new[] { new SoapAddress { Name = "live", Host = Stubs.Url.Host, Port = Stubs.Url.Port } }));
+            Assert.False(HostFinder.FoundNewHost);
         }
     }
 

@@ -17,21 +17,22 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
         /// One breaker shared by every call; five consecutive HttpListenerExceptions open it for a
         /// minute, during which calls fail without reaching the service.
         /// </summary>
-        private static readonly Polly.Policy RetryPolicy = Policy
+        private static readonly AsyncPolicy RetryPolicy = Policy
             .Handle<HttpListenerException>()
-            .CircuitBreaker(5, TimeSpan.FromMinutes(1));
+            .CircuitBreakerAsync(5, TimeSpan.FromMinutes(1));
 
         private static readonly ILog Log = LogManager.GetLogger(typeof(ClientApi));
         /// <summary>
-        /// Built during static initialization, so the token request runs once per process and a
-        /// failure there surfaces as TypeInitializationException.
+        /// Built on first use, and built again on a later use while it has no token, so a token
+        /// request that failed is made again.
         /// </summary>
-        private static readonly ClientApi INSTANCE = new ClientApi();
+        private static ClientApi INSTANCE;
+        private static readonly object InstanceLock = new object();
 
         private readonly string _baseUrl;
         private readonly string _authBaseUrl;
 
-        private readonly string _authToken;
+        private string _authToken;
 
         private ClientApi()
         {
@@ -44,7 +45,17 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
         public static ClientApi Instance
         {
             // Yields null when no token was obtained, so callers must check before use.
-            get { return INSTANCE?._authToken != null ? INSTANCE : null; }
+            get
+            {
+                lock (InstanceLock)
+                {
+                    if (INSTANCE?._authToken == null)
+                    {
+                        INSTANCE = new ClientApi();
+                    }
+                    return INSTANCE._authToken != null ? INSTANCE : null;
+                }
+            }
         }
 
         private string GetValidToken()
@@ -62,10 +73,9 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
             request.RequestFormat = DataFormat.Json;
             request.AddBody(credentials);
 
-            // The breaker only sees the task being created, not its failure; exceptions from
-            // Execute surface through Result, wrapped in AggregateException, and do not count
-            // toward tripping.
-            var result = RetryPolicy.Execute(async () => await Execute(authClient, request)).Result;
+            // Exceptions from Execute count toward tripping the breaker and surface through
+            // Result, wrapped in AggregateException.
+            var result = RetryPolicy.ExecuteAsync(() => Execute(authClient, request)).Result;
             
             Dictionary<string, string> responseContent = JsonConvert.DeserializeObject<Dictionary<string, string>>(result.Content);
 
@@ -77,11 +87,20 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
         public async Task<RestResponse> GetResponse(RestRequest request)
         {
             var client = new RestClient(_baseUrl);
-            // The token is fetched once and reused, so an expired token is never renewed within
-            // the process lifetime.
             client.AddDefaultHeader("Authorization", "Bearer " + _authToken);
 
-            return await RetryPolicy.Execute(() => Execute(client, request));
+            try
+            {
+                return await RetryPolicy.ExecuteAsync(() => Execute(client, request));
+            }
+            catch (HttpListenerException e) when (e.NativeErrorCode == (int) HttpStatusCode.Unauthorized)
+            {
+                // The token has expired: a new one, and the request once more.
+                _authToken = GetValidToken();
+                client.RemoveDefaultParameter("Authorization");
+                client.AddDefaultHeader("Authorization", "Bearer " + _authToken);
+                return await RetryPolicy.ExecuteAsync(() => Execute(client, request));
+            }
         }
 
         private async Task<RestResponse> Execute(IRestClient client, IRestRequest request)

@@ -318,6 +318,7 @@ namespace SelsaNix.WebServiceCommunications.Host
                                     log.Debug("Found stableserver or monoserver");
                                     //Found but no methods, so its old
                                     ClientService.foundNewHost = true;
+                                    ex.Response.Close();
                                     return;
                                 }
                             }
@@ -331,6 +332,7 @@ namespace SelsaNix.WebServiceCommunications.Host
                     {
                         this.Succeeded = false;
                     }
+                    ex.Response?.Close();
                 }
                 catch (Exception ex)
                 {
@@ -354,6 +356,10 @@ namespace SelsaNix.WebServiceCommunications.Host
                 lock (mutex) // for the whole thing
                 {
                     log.Debug("Finding a working IP address");
+                    // Each search starts afresh: what an earlier one found may be gone since.
+                    WorkingService = null;
+                    WorkingAddress = null;
+                    foundNewHost = false;
 
                     foreach (ZaldenorCenterClientService.Address address in addresses)
                     {
@@ -408,8 +414,7 @@ namespace SelsaNix.WebServiceCommunications.Host
                             {
                                 PingThreads.Remove(thread);
 
-                                if (x > 0)
-                                    x--;
+                                x--;
                             }
                         }
 
@@ -420,8 +425,6 @@ namespace SelsaNix.WebServiceCommunications.Host
                     // Drops threads that are still running from the list without stopping them.
                     PingThreads.Clear();
 
-                    // WorkingService is never reset here, so a later call skips the wait loop and
-                    // returns the first service found.
                     if (WorkingService != null)
                     {
                         log.Debug("A working ClientService address was found - returning it");
@@ -457,8 +460,8 @@ namespace SelsaNix.WebServiceCommunications.Host
 
         
         /// <summary>
-        /// Only the first successful thread is stored. Each thread that reports without success is
-        /// aborted.
+        /// Only the first successful thread of the current search is stored. Each other thread
+        /// that reports is aborted.
         /// </summary>
         private static void pingthread_Complete(object sender, VMManagerClientService.ClientService service)
 		{
@@ -467,7 +470,7 @@ namespace SelsaNix.WebServiceCommunications.Host
                 PingThread thread = (PingThread)sender;
                 log.Info("Ping thread for " + service.Url + " completed");
 
-                if (thread.Succeeded && WorkingService == null)
+                if (thread.Succeeded && WorkingService == null && PingThreads.Contains(thread))
                 {
                     log.Debug("Saving the working ClientService proxy reference for " + service.Url);
                     WorkingService = service;

@@ -23,13 +23,16 @@ namespace SelsaNix.WebServiceCommunications.HostJson
         private Client() { }
 
 
-        private IRestResponse MakeClientRequest(string route, string method, object input = null)
+        /// <summary>
+        /// The input goes in the query of a GET, or in the body of a POST.
+        /// </summary>
+        private IRestResponse MakeClientRequest(string route, string method, object input = null, Method httpMethod = Method.GET)
         {
-            var request = new RestRequest(route, Method.GET);
+            var request = new RestRequest(route, httpMethod);
             request.AddQueryParameter("Method", method);
             if (input != null)
             {
-                request.AddQueryParameter("json", JsonConvert.SerializeObject(input));
+                request.AddParameter("json", JsonConvert.SerializeObject(input));
             }
 
             return _client.Execute(request);
@@ -48,7 +51,8 @@ namespace SelsaNix.WebServiceCommunications.HostJson
                 { "Password", userInfo.Password }
             };
 
-            var resp = MakeClientRequest("UserServicesJSON.aspx", "Login", input);
+            // Posted, so the password stays out of the URL that servers and proxies log.
+            var resp = MakeClientRequest("UserServicesJSON.aspx", "Login", input, Method.POST);
             Authenticated = ResponseIsOk(resp) && JsonConvert.DeserializeObject<Dictionary<string, bool>>(resp.Content)["LoggedIn"];
 
             return Authenticated;
