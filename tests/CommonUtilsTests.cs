@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -18,6 +19,15 @@ namespace SelsaNix.Tests
             process.Kill();
             process.WaitForExit();
             Assert.True(OSUtil.HasExited(process, true));
+        }
+
+        [Fact]
+        public void Is64BitReadsTheProcessorArchitectureAndIsFalseWithout()
+        {
+            Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "AMD64");
+            Assert.True(OSUtil.is64bit());
+            Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", null);
+            Assert.False(OSUtil.is64bit());
         }
 
         [Fact]

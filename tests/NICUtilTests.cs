@@ -55,6 +55,18 @@ namespace SelsaNix.Tests
         }
 
         [Fact]
+        public void AdaptersWithTheSameSettingsAreEqual()
+        {
+            Func<string, NIC> nic = dns => new NIC
+            {
+                AdapterName = "eth1", DHCP = false, IPAddress = "10.1.2.3", Subnet = "255.255.255.0", Gateway = "10.1.2.1", DNS = new[] { dns }
+            };
+
+            Assert.True(nic("10.1.2.53").Equals(nic("10.1.2.53")));
+            Assert.False(nic("10.1.2.53").Equals(nic("10.1.2.54")));
+        }
+
+        [Fact]
         public void DhcpAdapterIsPassedAsDhcp()
         {
             NIC nic = new NIC { AdapterName = "eth1", DHCP = true };

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace Zaldenor.Common.Utils
 {
@@ -18,18 +19,19 @@ namespace Zaldenor.Common.Utils
 		private string gateway;
 
 		/// <summary>
-		/// Every string setter trims, so stored values carry no surrounding whitespace.
+		/// Every string setter trims, so stored values carry no surrounding whitespace; null stays
+		/// null.
 		/// </summary>
 		public string Gateway {
 			get { return gateway;}
-			set { gateway = value.Trim(); }
+			set { gateway = value?.Trim(); }
 		}
 		
 		private string adapterName;
 		
 		public string AdapterName
 		{
-			set { adapterName = value.Trim(); }
+			set { adapterName = value?.Trim(); }
 			get { return adapterName; }
 		}
 		
@@ -37,7 +39,7 @@ namespace Zaldenor.Common.Utils
 		
 		public string IPAddress
 		{
-			set { iPAddress = value.Trim(); }
+			set { iPAddress = value?.Trim(); }
 			get { return iPAddress; }
 		}
 		
@@ -45,7 +47,7 @@ namespace Zaldenor.Common.Utils
 		
 		public string MACAddress
 		{
-			set { mACAddress = value.Trim(); }
+			set { mACAddress = value?.Trim(); }
 			get { return mACAddress; }
 		}
 		
@@ -53,7 +55,7 @@ namespace Zaldenor.Common.Utils
 		
 		public string Subnet
 		{
-			set { subnet = value.Trim(); }
+			set { subnet = value?.Trim(); }
 			get { return subnet; }
 		}
 		
@@ -81,7 +83,7 @@ namespace Zaldenor.Common.Utils
 				try
 				{
 					NIC other = (NIC)obj;
-					return (other.AdapterName.Equals(this.AdapterName) && other.DHCP.Equals(this.DHCP) && other.DNS.Equals(this.DNS) && other.Gateway.Equals(this.Gateway) && other.IPAddress.Equals(this.IPAddress) && other.Subnet.Equals(this.Subnet));
+					return (other.AdapterName.Equals(this.AdapterName) && other.DHCP.Equals(this.DHCP) && Enumerable.SequenceEqual(other.DNS, this.DNS) && other.Gateway.Equals(this.Gateway) && other.IPAddress.Equals(this.IPAddress) && other.Subnet.Equals(this.Subnet));
 				}
 				catch	// Just eat it and ignore.
 				{

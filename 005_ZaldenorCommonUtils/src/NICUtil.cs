@@ -180,6 +180,8 @@ namespace Zaldenor.Common.Utils
 							}
 						}
 					}
+
+					r.Close();
 				}
 			}
 			else if(File.Exists("/etc/conf.d/net"))  //Gentoo style configuration
@@ -214,6 +216,8 @@ namespace Zaldenor.Common.Utils
 							}
 						}
 					}
+
+					r.Close();
 				}
 			}
 			
@@ -343,14 +347,14 @@ namespace Zaldenor.Common.Utils
 						if(type.Equals("IP ADDRESS"))
 							currNic.IPAddress = val;
 						else if(type.Equals("PHYSICAL ADDRESS"))
-							currNic.MACAddress = val.Replace('-',':');
+							currNic.MACAddress = val?.Replace('-',':');
 						else if(type.Equals("SUBNET MASK"))
 							currNic.Subnet = val;
 						else if(type.Equals("DEFAULT GATEWAY"))
 							currNic.Gateway = val;
 						else if(type.Equals("DHCP ENABLED"))
 						{
-							if(val.Trim().ToUpper() == "YES")
+							if(val?.Trim().ToUpper() == "YES")
 								currNic.DHCP = true;
 							else
 								currNic.DHCP = false;
@@ -359,7 +363,7 @@ namespace Zaldenor.Common.Utils
 						else if(type.Equals("DNS SERVERS"))
 						{
 							dns = new ArrayList();
-							dns.Add(val.Trim());
+							dns.Add(val?.Trim());
 							lastWasDNS = true;
 							// The continue skips the reset below, so the indented lines that
 							// follow without a label are added as further DNS servers.
@@ -388,8 +392,8 @@ namespace Zaldenor.Common.Utils
 		}
 
 		/// <summary>
-		/// Reads DNS[0] and DNS[1], so DNS must hold at least two entries. A null entry means no
-		/// server at that position.
+		/// Reads DNS[0] and DNS[1] where DNS holds them. A null entry means no server at that
+		/// position.
 		/// </summary>
 		private static void setWindowsNIC(NIC n)
 		{
@@ -405,13 +409,13 @@ namespace Zaldenor.Common.Utils
 					cmd.UseShellExecute = true;
 
 					Process.Start(cmd).WaitForExit();
-				if(n.DNS[0] != null)
+				if(n.DNS != null && n.DNS.Length > 0 && n.DNS[0] != null)
 				{
 					args = @"interface ip set dns """ + SafeName(n.AdapterName) + @""" dhcp " + SafeArg(n.DNS[0]) + @" none";
 
 					cmd.Arguments = args;
 					Process.Start(cmd).WaitForExit();
-					if(n.DNS[1] != null)
+					if(n.DNS.Length > 1 && n.DNS[1] != null)
 					{
 						args = @"interface ip add dns """ + SafeName(n.AdapterName) + @""" " + SafeArg(n.DNS[1]) + " index=2";
 						cmd.Arguments = args;
@@ -454,14 +458,14 @@ namespace Zaldenor.Common.Utils
 					Process.Start(cmd).WaitForExit();
 				}
 
-				if(n.DNS[0] != null)
+				if(n.DNS != null && n.DNS.Length > 0 && n.DNS[0] != null)
 				{
 					args = @"interface ip set dns """ + SafeName(n.AdapterName) + @""" static " + SafeArg(n.DNS[0]) + " none";
 
 					cmd.Arguments = args;
 					Process.Start(cmd).WaitForExit();
 
-					if(n.DNS[1] != null)
+					if(n.DNS.Length > 1 && n.DNS[1] != null)
 					{
 						args = @"interface ip add dns """ + SafeName(n.AdapterName) + @""" " + SafeArg(n.DNS[1]) + " index=2";
 						cmd.Arguments = args;

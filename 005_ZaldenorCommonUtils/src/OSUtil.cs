@@ -49,8 +49,9 @@ namespace Zaldenor.Common.Utils
 		/// </summary>
 		public static bool is64bit()
 		{
-			// Only the value "amd64" counts as 64 bits, in any letter case.
-			return Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE").ToLower().Equals("amd64");
+			// Only the value "amd64" counts as 64 bits, in any letter case; where the variable is
+			// not set, as on Unix, the answer is false.
+			return "amd64".Equals(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")?.ToLower());
 		}
 		
 		/// <summary>
@@ -96,7 +97,7 @@ namespace Zaldenor.Common.Utils
 				try
 				{
 					// Verify that the file system has the zombie... classification
-					string data = new StreamReader("/proc/" + id + "/status").ReadToEnd();
+					string data = File.ReadAllText("/proc/" + id + "/status");
 					
 					// The State line in a Linux status file reads "(zombie)" for a process that
 					// has ended but not been reaped.
