@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using Newtonsoft.Json;
 using SelsaNix.SubspaceClient;
 using Zaldenor.Common.SubspaceClient;
@@ -102,6 +103,16 @@ namespace SelsaNix.Tests
                 Assert.Equal("to the printer", new StreamReader(download.GetResponseStream()).ReadToEnd());
             Assert.True(exports.TryTake(out Dictionary<string, string> export, Wait));
             Assert.Equal("RegularExport", export["Type"]);
+        }
+
+        [Fact]
+        public void CertificateCheckFollowsAllowBadSSL()
+        {
+            client.AllowBadSSL = false;
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+
+            client.AllowBadSSL = true;
+            Assert.True(ServicePointManager.ServerCertificateValidationCallback(client, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
         }
 
         [Fact]

@@ -58,6 +58,11 @@ namespace SelsaNix.SubspaceClient {
 			}
 			set {
 				allowBadSSL = value;
+				// The certificate check is the process's own, so it follows the last value set.
+				ServicePointManager.ServerCertificateValidationCallback -= CertificatePolicy.ValidateServerRequest;
+				if (allowBadSSL) {
+					ServicePointManager.ServerCertificateValidationCallback += CertificatePolicy.ValidateServerRequest;
+				}
 			}
 		}
 
@@ -111,6 +116,7 @@ namespace SelsaNix.SubspaceClient {
 			this.transmitKey = transmitKey;
 			if (allowBadSSL) {
 				log.Debug("Setting the CertificatePolicy to Zaldenor.CertificatePolicy");
+				ServicePointManager.ServerCertificateValidationCallback -= CertificatePolicy.ValidateServerRequest;
 				ServicePointManager.ServerCertificateValidationCallback += CertificatePolicy.ValidateServerRequest;
 			}
 			ServicePointManager.DefaultConnectionLimit = 20;
@@ -136,7 +142,7 @@ namespace SelsaNix.SubspaceClient {
 				{
 					ServicePointManager.SecurityProtocol = protocol;
 					WebRequest.Create(ServerURL)
-						.GetResponse();
+						.GetResponse().Close();
 					log.Info(String.Format("Got response from Subspace with {0}", protocol));
 					return;
 				}
@@ -149,6 +155,7 @@ namespace SelsaNix.SubspaceClient {
 					}
 					else
 					{
+						e.Response.Close();
 						log.Info(String.Format("Got a response from Subspace with {0} protocol", protocol));
 						return;
 					}
@@ -274,12 +281,13 @@ namespace SelsaNix.SubspaceClient {
 					this.authenticator.AddAuthentication(post, listenKey);
 					postItems.Add(new SimplePostItem(SubspaceManager.KeyParamName, listenKey));				
 
-					HttpWebResponse	response=post.PostData(ServerURL+relayStationPath, false , postItems);
-
-					Stream	stream=response.GetResponseStream();
-					StreamReader	reader=new StreamReader(stream);
-					String	json=reader.ReadToEnd();					
-					stream.Close();
+					String	json;
+					using (HttpWebResponse	response=post.PostData(ServerURL+relayStationPath, false , postItems)) {
+						Stream	stream=response.GetResponseStream();
+						StreamReader	reader=new StreamReader(stream);
+						json=reader.ReadToEnd();					
+						stream.Close();
+					}
 					
 					log.Info("Response "+json);
 
@@ -353,14 +361,14 @@ namespace SelsaNix.SubspaceClient {
 						json.Add("Filename", Path.GetFileName(path));
 						FileInfo fileInfo=new FileInfo(path);
 						json.Add("Bytes", fileInfo.Length);
-						Stream	fileData=new BufferedStream(new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), 1048576);
-						Crc32 crc32 = new Crc32();
+						using (Stream	fileData=new BufferedStream(new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), 1048576)) {
+							Crc32 crc32 = new Crc32();
 
-						crc32.ComputeHash(fileData);
-						uint crc32Result = crc32.CrcValue;
-						log.Info("Got CRC32 " + crc32Result + " for " + path);
-						json.Add("CRC32", crc32Result);
-						fileData.Close();
+							crc32.ComputeHash(fileData);
+							uint crc32Result = crc32.CrcValue;
+							log.Info("Got CRC32 " + crc32Result + " for " + path);
+							json.Add("CRC32", crc32Result);
+						}
 
 						FilePostItem	item=new FilePostItem(path, guid);
 
