@@ -330,25 +330,26 @@ namespace Zaldenor.Common.SubspaceClient
                     // A 1 MB buffer on both streams; the copy loop reads until Read returns zero.
                     BufferedStream srcStream = new BufferedStream(response.GetResponseStream(), 1048576);
                     // Make sure the delete will happen before file determines potential conflicts.
-                    RaiseFileExcludeEvent(filename, false);
-                    // OpenWrite does not truncate, so a longer existing file would keep its
-                    // trailing bytes.
-                    FileStream fileStream = System.IO.File.OpenWrite(saveDestination);
-                    byte[] buf = new byte[1048576];
-                    int bytes = -1;
-                    while ((bytes = srcStream.Read(buf, 0, buf.Length)) > 0)
+                    RaiseFileExcludeEvent(saveDestination, false);
+                    // Create truncates, so a longer earlier copy leaves no trailing bytes.
+                    using (srcStream)
+                    using (FileStream fileStream = System.IO.File.Create(saveDestination))
                     {
-                        fileStream.Write(buf, 0, bytes);
+                        byte[] buf = new byte[1048576];
+                        int bytes = -1;
+                        while ((bytes = srcStream.Read(buf, 0, buf.Length)) > 0)
+                        {
+                            fileStream.Write(buf, 0, bytes);
+                        }
                     }
-                    srcStream.Close();
-                    fileStream.Close();
 
                     log.Info("Wrote " + saveDestination);
                     Crc32 crcer = new Crc32();
                     // The file is re-read from disk so the CRC covers what was actually written.
-                    BufferedStream bufStreamCrc = new BufferedStream(new FileStream(saveDestination, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), 1048576);
-                    crcer.ComputeHash(bufStreamCrc);
-                    bufStreamCrc.Close();
+                    using (BufferedStream bufStreamCrc = new BufferedStream(new FileStream(saveDestination, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), 1048576))
+                    {
+                        crcer.ComputeHash(bufStreamCrc);
+                    }
                     calcCRC = crcer.CrcValue;
                     // A missing CRC32 gives zero, which turns the comparison off.
                     expectedCRC = (UInt32) (json.ContainsKey("CRC32") ? uint.Parse(json["CRC32"]) : 0);
