@@ -41,7 +41,7 @@ with open(os.path.join(HERE, "data.json")) as f:
     DATA = json.load(f)
 
 lock = threading.Condition()
-tokens = {}              # Center API bearer token -> the time it expires
+tokens = {}               # Center API bearer token -> the time it expires
 logins = {}               # host login cookie -> user
 sessions = {}             # GuestID -> GuestInfo (dict)
 queues = {}               # Subspace key -> list of values

@@ -26,7 +26,7 @@ namespace SelsaNix.Tests
         }
 
         /// <summary>
-        /// Points ClientApi at the stand-in; it reads the preference once, on its first use.
+        /// Points ClientApi at the stand-in; it reads the preference each time it is built.
         /// </summary>
         public static void UseCenterApi()
         {
