@@ -74,15 +74,15 @@ namespace Zaldenor.Crypt
 			string password = Encoding.ASCII.GetString(sha1.ComputeHash(Encoding.ASCII.GetBytes(salt)));
 
 			RijndaelManaged AES = new RijndaelManaged();
-			byte[] chiperText = Convert.FromBase64String(text);
+			byte[] cipherText = Convert.FromBase64String(text);
 			byte[] Salt = Encoding.ASCII.GetBytes(password.Length.ToString());
 			PasswordDeriveBytes SecretKey = new PasswordDeriveBytes(password, Salt);
 
 			// Create a decryptor from the existing SecretKey bytes.
 			ICryptoTransform Decryptor = AES.CreateDecryptor(SecretKey.GetBytes(32), SecretKey.GetBytes(16));
-			MemoryStream memoryStream = new MemoryStream(chiperText);
+			MemoryStream memoryStream = new MemoryStream(cipherText);
 			CryptoStream cryptoStream = new CryptoStream(memoryStream, Decryptor, CryptoStreamMode.Read);
-			byte[] plainText = new byte[chiperText.Length];
+			byte[] plainText = new byte[cipherText.Length];
 			int DecryptedCount = cryptoStream.Read(plainText, 0, plainText.Length);
 			memoryStream.Close();
 			cryptoStream.Close();
@@ -176,11 +176,11 @@ namespace Zaldenor.Crypt
 			// (the default Rijndael key length is 256 bit = 32 bytes) and
 			// then 16 bytes for the IV (initialization vector),
 			// (the default Rijndael IV length is 128 bit = 16 bytes)
-			byte[] Encryptor = SecretKey.GetBytes(48);
+			byte[] KeyAndIV = SecretKey.GetBytes(48);
 			byte[] Key = new byte[32];
-			System.Array.Copy(Encryptor,0,Key,0,32);
+			System.Array.Copy(KeyAndIV,0,Key,0,32);
 			byte[] IV = new byte[16];
-			System.Array.Copy(Encryptor,32,IV,0,16);
+			System.Array.Copy(KeyAndIV,32,IV,0,16);
 			ICryptoTransform encryptor = RijndaelCipher.CreateEncryptor(Key,IV);
 
 			MemoryStream memoryStream = new MemoryStream();
@@ -191,9 +191,7 @@ namespace Zaldenor.Crypt
 			memoryStream.Close();
 			cryptoStream.Close();
 
-			string cryptoString = System.Convert.ToBase64String(CipherBytes);
-
-			return cryptoString;
+			return System.Convert.ToBase64String(CipherBytes);
 			
 		}
 		/// <summary>
@@ -207,11 +205,11 @@ namespace Zaldenor.Crypt
 			PasswordDeriveBytes SecretKey = new PasswordDeriveBytes(Password, Salt);
 
 			// Create a decryptor from the existing SecretKey bytes.
-			byte[] Decryptor = SecretKey.GetBytes(48);
+			byte[] KeyAndIV = SecretKey.GetBytes(48);
 			byte[] Key = new byte[32];
-			System.Array.Copy(Decryptor,0,Key,0,32);
+			System.Array.Copy(KeyAndIV,0,Key,0,32);
 			byte[] IV = new byte[16];
-			System.Array.Copy(Decryptor,32,IV,0,16);
+			System.Array.Copy(KeyAndIV,32,IV,0,16);
 			ICryptoTransform decryptor = RijndaelCipher.CreateDecryptor(Key,IV);
 
 			MemoryStream memoryStream = new MemoryStream(EncryptedData);
@@ -220,31 +218,28 @@ namespace Zaldenor.Crypt
 			int DecryptedCount = cryptoStream.Read(PlainText, 0, PlainText.Length);
 			memoryStream.Close();
 			cryptoStream.Close();
-			string ret = System.Text.Encoding.Unicode.GetString(PlainText, 0, DecryptedCount);
-			return ret;
+			return System.Text.Encoding.Unicode.GetString(PlainText, 0, DecryptedCount);
 		}
 		public static string crossLanguageEncrypt(string text, Byte[] key, Byte[] iv)
 		{
 			MemoryStream ms = new MemoryStream();
-			CryptoStream encStream = new CryptoStream(ms,
+			CryptoStream cryptoStream = new CryptoStream(ms,
 				new TripleDESCryptoServiceProvider().CreateEncryptor(key, iv), CryptoStreamMode.Write);
-			Byte[] hello_World_Bytes = System.Text.Encoding.UTF8.GetBytes(text);
-			encStream.Write(hello_World_Bytes, 0, hello_World_Bytes.Length);
-			encStream.FlushFinalBlock();
-			string enc_str = Convert.ToBase64String(ms.ToArray());
-			return enc_str;
+			Byte[] textBytes = System.Text.Encoding.UTF8.GetBytes(text);
+			cryptoStream.Write(textBytes, 0, textBytes.Length);
+			cryptoStream.FlushFinalBlock();
+			return Convert.ToBase64String(ms.ToArray());
 		}// crossLanguageEncrypt 
 
 		public static string crossLanguageDecrypt(string text, Byte[] key, Byte[] iv)
 		{
 			MemoryStream ms = new MemoryStream();
-			CryptoStream encStream = new CryptoStream(ms,
+			CryptoStream cryptoStream = new CryptoStream(ms,
 				new TripleDESCryptoServiceProvider().CreateDecryptor(key, iv), CryptoStreamMode.Write);
-			Byte[] hello_World_Bytes = Convert.FromBase64String(text);
-			encStream.Write(hello_World_Bytes, 0, hello_World_Bytes.Length);
-			encStream.FlushFinalBlock();
-			string dec_str = System.Text.Encoding.UTF8.GetString(ms.ToArray());
-			return dec_str;
+			Byte[] textBytes = Convert.FromBase64String(text);
+			cryptoStream.Write(textBytes, 0, textBytes.Length);
+			cryptoStream.FlushFinalBlock();
+			return System.Text.Encoding.UTF8.GetString(ms.ToArray());
 		}// crossLanguageDecrypt 
 
 		/// <summary>
