@@ -204,9 +204,7 @@ namespace SelsaNix.Utils
 
 					modified = DateTime.Now;
 			
-					string v = (string)value;
-
-					prefs[key] = v;
+					prefs[key] = value;
 
 					WriteConf();
 				}
@@ -277,7 +275,7 @@ namespace SelsaNix.Utils
 					foreach (XmlElement node in preferences) 
 					{
 						string key = node.Attributes["name"].Value; 
-						string val = (string)node.Attributes["value"].Value; 
+						string val = node.Attributes["value"].Value; 
 						lock(locker)
 						{
 							prefs[key] = val; 

@@ -540,7 +540,7 @@ namespace Zaldenor.Common.Utils
 			{
 				// Reading ExitCode only confirms that it can be fetched. The value itself is not
 				// used.
-				int ec = p.ExitCode;
+				_ = p.ExitCode;
 			}
 			catch(Exception e)
 			{

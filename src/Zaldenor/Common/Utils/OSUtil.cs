@@ -68,7 +68,7 @@ namespace Zaldenor.Common.Utils
 				// Make sure we clear the Process.
 				try
 				{
-					bool he = p.HasExited;
+					_ = p.HasExited;
 				}
 				catch(Exception e)
 				{

@@ -53,13 +53,7 @@ namespace Zaldenor.Common.Utils
 			get
 			{
 				// A missing key returns null.
-				object val = props[key];
-				string strVal = null;
-
-				if(val != null)
-					strVal = (string)val;
-					
-				return strVal;
+				return (string)props[key];
 			}
 			set
 			{
