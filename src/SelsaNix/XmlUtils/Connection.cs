@@ -131,9 +131,9 @@ namespace SelsaNix.XmlUtils {
 		/// <param name="path">The path to an apz file</param>
 		public static Connection Deserialize(String path){
 			XmlSerializer serialize = new XmlSerializer(typeof(Connection));
-			serialize.UnknownAttribute+=new XmlAttributeEventHandler(x_UnknownAttribute);
-			serialize.UnknownNode+=new XmlNodeEventHandler(x_UnknownNode);
-			serialize.UnknownElement+=new XmlElementEventHandler(x_UnknownElement);
+			serialize.UnknownAttribute+=new XmlAttributeEventHandler(serialize_UnknownAttribute);
+			serialize.UnknownNode+=new XmlNodeEventHandler(serialize_UnknownNode);
+			serialize.UnknownElement+=new XmlElementEventHandler(serialize_UnknownElement);
 			Connection conn;
 			using (FileStream strm = new FileStream(path, FileMode.Open, 
 			                       FileAccess.Read,FileShare.Read)){
@@ -148,18 +148,17 @@ namespace SelsaNix.XmlUtils {
 			StringBuilder builder = new StringBuilder();
 			StringWriter writer = new StringWriter(builder);
 			elem.WriteTo(new XmlTextWriter(writer));
-			XmlTextReader reader2 = new XmlTextReader(new StringReader(builder.ToString()));
+			XmlTextReader reader = new XmlTextReader(new StringReader(builder.ToString()));
 			XmlSerializer addressSerializer = new XmlSerializer(typeof(Address));
 			addressSerializer.UnknownElement+=new XmlElementEventHandler(addressSerializer_UnknownElement);
-			Address addr = (Address)addressSerializer.Deserialize(reader2);
-			return addr;
+			return (Address)addressSerializer.Deserialize(reader);
 		}
 
-		private static void x_UnknownAttribute(object sender, XmlAttributeEventArgs e){
+		private static void serialize_UnknownAttribute(object sender, XmlAttributeEventArgs e){
 			Console.WriteLine("An unknown attribute was found in the Connection's .APZ file - ignoring it.");
 		}
 
-		private static void x_UnknownNode(object sender, XmlNodeEventArgs e){
+		private static void serialize_UnknownNode(object sender, XmlNodeEventArgs e){
 			Console.WriteLine("An unknown node was found in the Connection's .APZ file - ignoring it.");
 		}
 
@@ -167,7 +166,7 @@ namespace SelsaNix.XmlUtils {
 		/// An .apz written before the web service namespace holds Addresses and the elements of an
 		/// Address without it, so the serializer reports them here; they are read the old way.
 		/// </summary>
-		private static void x_UnknownElement(object sender, XmlElementEventArgs e){
+		private static void serialize_UnknownElement(object sender, XmlElementEventArgs e){
 			if (e.ObjectBeingDeserialized is Address){
 				addressSerializer_UnknownElement(sender, e);
 			}else if (e.Element.Name=="Addresses" && e.ObjectBeingDeserialized is Connection){
@@ -222,7 +221,7 @@ namespace SelsaNix.XmlUtils {
 		[XmlIgnore]
 		public bool RememberPassword;
 		
-		private String password;
+		private String validation;
 		//"" = clear password
 		//null = nothing
 		//some-string = encrypted password
@@ -259,12 +258,12 @@ namespace SelsaNix.XmlUtils {
 		public String Validation{
 			get{
 				lock(changeLocker){
-					return password;
+					return validation;
 				}
 			}
 			set{
 				lock(changeLocker){
-					password=value;
+					validation=value;
 					
 				}
 			}
