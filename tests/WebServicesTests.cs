@@ -78,7 +78,7 @@ namespace SelsaNix.Tests
             }
             finally
             {
-                ((ICircuitBreakerPolicy)typeof(ClientApi).GetField("RetryPolicy", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Reset();
+                ((ICircuitBreakerPolicy)typeof(ClientApi).GetField("CircuitBreaker", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Reset();
             }
         }
     }

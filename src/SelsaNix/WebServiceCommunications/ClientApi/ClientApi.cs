@@ -17,7 +17,7 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
         /// One breaker shared by every call; five consecutive HttpListenerExceptions open it for a
         /// minute, during which calls fail without reaching the service.
         /// </summary>
-        private static readonly AsyncPolicy RetryPolicy = Policy
+        private static readonly AsyncPolicy CircuitBreaker = Policy
             .Handle<HttpListenerException>()
             .CircuitBreakerAsync(5, TimeSpan.FromMinutes(1));
 
@@ -75,13 +75,12 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
 
             // Exceptions from Execute count toward tripping the breaker and surface through
             // Result, wrapped in AggregateException.
-            var result = RetryPolicy.ExecuteAsync(() => Execute(authClient, request)).Result;
+            var result = CircuitBreaker.ExecuteAsync(() => Execute(authClient, request)).Result;
             
             Dictionary<string, string> responseContent = JsonConvert.DeserializeObject<Dictionary<string, string>>(result.Content);
 
             // Throws KeyNotFoundException if the response body has no "token" field.
-            var tokenValue =  responseContent["token"];
-            return tokenValue;
+            return responseContent["token"];
         }
 
         public async Task<RestResponse> GetResponse(RestRequest request)
@@ -91,7 +90,7 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
 
             try
             {
-                return await RetryPolicy.ExecuteAsync(() => Execute(client, request));
+                return await CircuitBreaker.ExecuteAsync(() => Execute(client, request));
             }
             catch (HttpListenerException e) when (e.NativeErrorCode == (int) HttpStatusCode.Unauthorized)
             {
@@ -99,7 +98,7 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
                 _authToken = GetValidToken();
                 client.RemoveDefaultParameter("Authorization");
                 client.AddDefaultHeader("Authorization", "Bearer " + _authToken);
-                return await RetryPolicy.ExecuteAsync(() => Execute(client, request));
+                return await CircuitBreaker.ExecuteAsync(() => Execute(client, request));
             }
         }
 
@@ -107,8 +106,7 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
         {
             // Transport failures (timeout, DNS) show up as a non-Completed status rather than an
             // exception, hence the check below.
-            var testResp = await client.ExecuteTaskAsync(request);
-            var response = (RestResponse) testResp;
+            var response = (RestResponse) await client.ExecuteTaskAsync(request);
 
             if (response.ResponseStatus != ResponseStatus.Completed)
             {
