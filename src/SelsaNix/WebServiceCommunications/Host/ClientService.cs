@@ -42,7 +42,7 @@ namespace SelsaNix.WebServiceCommunications.Host
             /// Starting the delegate with a no-op means OnComplete can invoke it without a null
             /// check.
             /// </summary>
-            private PingThreadCompleteHandler o = new PingThreadCompleteHandler(doNothing);
+            private PingThreadCompleteHandler complete = new PingThreadCompleteHandler(doNothing);
 			
 			private Thread thread;
 			private VMManagerClientService.ClientService service;
@@ -67,13 +67,13 @@ namespace SelsaNix.WebServiceCommunications.Host
                 [MethodImpl(MethodImplOptions.Synchronized)]
                 add
                 {
-                    o += value;
+                    complete += value;
                 }
 
                 [MethodImpl(MethodImplOptions.Synchronized)]
                 remove
                 {
-                    o -= value;
+                    complete -= value;
                 }
             }
 
@@ -133,7 +133,7 @@ namespace SelsaNix.WebServiceCommunications.Host
                         log.Debug("PingThread for " + service.Url + " - Raising Complete event");
                     
                         //handler is invoked synchrnously, so I cannot release the lock in that event.
-                        this.o(this, service);
+                        this.complete(this, service);
                     }
                     catch (Exception e)
                     {
