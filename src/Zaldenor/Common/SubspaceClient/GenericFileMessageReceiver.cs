@@ -352,7 +352,7 @@ namespace Zaldenor.Common.SubspaceClient
                     }
                     calcCRC = crcer.CrcValue;
                     // A missing CRC32 gives zero, which turns the comparison off.
-                    expectedCRC = (UInt32) (json.ContainsKey("CRC32") ? uint.Parse(json["CRC32"]) : 0);
+                    expectedCRC = json.ContainsKey("CRC32") ? uint.Parse(json["CRC32"]) : 0;
                 }
                 // With matching CRCs the file is kept; on a mismatch it is deleted and nothing is
                 // added to the group, so a waiting group never completes.
@@ -510,7 +510,7 @@ namespace Zaldenor.Common.SubspaceClient
         /// Combines a relative path with a base and throws IOException if the full result lies
         /// outside the base, for example "..\x". The base itself is allowed.
         /// </summary>
-        private static string CombineWithin(string basePath, string relative)
+        internal static string CombineWithin(string basePath, string relative)
         {
             string baseFull = Path.GetFullPath(string.IsNullOrEmpty(basePath) ? "." : basePath);
             string combined = Path.GetFullPath(Path.Combine(baseFull, relative));
@@ -577,7 +577,7 @@ namespace Zaldenor.Common.SubspaceClient
                 // Keys with no file on disk are placeholders and only create their directory.
                 if (System.IO.File.Exists(file))
                 {
-                    string destination = CombineWithin(to, fileMap[file]);
+                    string destination = GenericFileMessageReceiver.CombineWithin(to, fileMap[file]);
                     if (!Directory.Exists(Path.GetDirectoryName(destination)))
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(destination));
@@ -589,23 +589,9 @@ namespace Zaldenor.Common.SubspaceClient
                 }
                 else
                 {
-                    Directory.CreateDirectory(CombineWithin(to, fileMap[file]));
+                    Directory.CreateDirectory(GenericFileMessageReceiver.CombineWithin(to, fileMap[file]));
                 }
             }
-        }
-
-        private static string CombineWithin(string basePath, string relative)
-        {
-            string baseFull = Path.GetFullPath(string.IsNullOrEmpty(basePath) ? "." : basePath);
-            string combined = Path.GetFullPath(Path.Combine(baseFull, relative));
-            string sep = Path.DirectorySeparatorChar.ToString();
-            string prefix = baseFull.EndsWith(sep) ? baseFull : baseFull + sep;
-            if (!combined.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
-                && !string.Equals(combined.TrimEnd(Path.DirectorySeparatorChar), baseFull.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
-            {
-                throw new IOException("Path " + relative + " is not within " + basePath);
-            }
-            return combined;
         }
 
         public void AddFile(String currentLocation, String finalPartialPath)
