@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SelsaNix.Tests
 {
-    // J11 (OSUtil) and J12 (PropertiesFile).
+    // OSUtil and PropertiesFile.
     public class CommonUtilsTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SelsaNix.Tests
 {
-    // J5: a connection cached as <product key>.apz in the data folder, with its remembered password.
+    // A connection cached as <product key>.apz in the data folder, with its remembered password.
     public class ConnectionCacheTests
     {
         private static Connection NewConnection(string productKey, bool rememberPassword)
@@ -23,16 +23,16 @@ namespace SelsaNix.Tests
         [Fact]
         public void SerializedConnectionLoadsBackWithItsRememberedPassword()
         {
-            NewConnection("J5-REMEMBER", true).Serialize();
+            NewConnection("CACHE-REMEMBER", true).Serialize();
 
-            Connection loaded = Connection.LoadCachedConnection("J5-REMEMBER");
+            Connection loaded = Connection.LoadCachedConnection("CACHE-REMEMBER");
 
             Assert.Equal("Accounts", loaded.HostInfo.Name);
             Assert.Equal("alice", loaded.UserInfo.User);
             Assert.NotNull(loaded.UserInfo.Validation);
-            Assert.DoesNotContain("s3cret", File.ReadAllText(Preferences.APZ_DIRECTORY + "J5-REMEMBER.apz"));
+            Assert.DoesNotContain("s3cret", File.ReadAllText(Preferences.APZ_DIRECTORY + "CACHE-REMEMBER.apz"));
             Assert.Equal("s3cret", loaded.UserInfo.Password);
-            Assert.NotEqual("s3cret", DecryptWithTheKeyOfItsNames(loaded.UserInfo.Validation, "J5-REMEMBER"));
+            Assert.NotEqual("s3cret", DecryptWithTheKeyOfItsNames(loaded.UserInfo.Validation, "CACHE-REMEMBER"));
         }
 
         private static string DecryptWithTheKeyOfItsNames(string validation, string productKey)
@@ -53,22 +53,22 @@ namespace SelsaNix.Tests
         {
             new Connection(true)
             {
-                HostInfo = new HostInfo { ProductKey = "J5-OLDER", Name = "Accounts" },
+                HostInfo = new HostInfo { ProductKey = "CACHE-OLDER", Name = "Accounts" },
                 UserInfo = new UserInfo { User = "alice", Validation = CryptDecrypt.crossLanguageEncrypt("s3cret",
-                    CryptDecrypt.GetFixedLengthBytesFromString("J5-OLDER" + Environment.MachineName, 24), CryptDecrypt.GetFixedLengthBytesFromString(Environment.UserName, 8)) }
+                    CryptDecrypt.GetFixedLengthBytesFromString("CACHE-OLDER" + Environment.MachineName, 24), CryptDecrypt.GetFixedLengthBytesFromString(Environment.UserName, 8)) }
             }.Serialize();
 
-            Assert.Equal("s3cret", Connection.LoadCachedConnection("J5-OLDER").UserInfo.Password);
+            Assert.Equal("s3cret", Connection.LoadCachedConnection("CACHE-OLDER").UserInfo.Password);
         }
 
         [Fact]
         public void ExpiredCacheDropsHostInfoAndRenewsTheExpiry()
         {
-            Connection connection = NewConnection("J5-EXPIRED", true);
+            Connection connection = NewConnection("CACHE-EXPIRED", true);
             connection.CacheExpireTime = DateTime.Now.AddMinutes(-1);
             connection.Serialize();
 
-            Connection loaded = Connection.LoadCachedConnection("J5-EXPIRED");
+            Connection loaded = Connection.LoadCachedConnection("CACHE-EXPIRED");
 
             Assert.Null(loaded.HostInfo);
             Assert.True(loaded.CacheExpireTime > DateTime.Now.AddDays(1));
@@ -78,9 +78,9 @@ namespace SelsaNix.Tests
         [Fact]
         public void PasswordNotRememberedIsNotWritten()
         {
-            NewConnection("J5-FORGET", false).Serialize();
+            NewConnection("CACHE-FORGET", false).Serialize();
 
-            Connection loaded = Connection.LoadCachedConnection("J5-FORGET");
+            Connection loaded = Connection.LoadCachedConnection("CACHE-FORGET");
 
             Assert.Null(loaded.UserInfo.Validation);
             Assert.Null(loaded.UserInfo.Password);
@@ -89,10 +89,10 @@ namespace SelsaNix.Tests
         [Fact]
         public void UnreadableOrMissingCacheGivesNull()
         {
-            File.WriteAllText(Preferences.APZ_DIRECTORY + "J5-BROKEN.apz", "{ not json");
+            File.WriteAllText(Preferences.APZ_DIRECTORY + "CACHE-BROKEN.apz", "{ not json");
 
-            Assert.Null(Connection.LoadCachedConnection("J5-BROKEN"));
-            Assert.Null(Connection.LoadCachedConnection("J5-NEVER-SAVED"));
+            Assert.Null(Connection.LoadCachedConnection("CACHE-BROKEN"));
+            Assert.Null(Connection.LoadCachedConnection("CACHE-NEVER-SAVED"));
         }
 
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SelsaNix.Tests
 {
-    // J14: the crypto helpers.
+    // The crypto helpers.
     public class CryptDecryptTests
     {
         [Fact]

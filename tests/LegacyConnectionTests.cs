@@ -8,7 +8,7 @@ using Connection = SelsaNix.XmlUtils.Connection;
 
 namespace SelsaNix.Tests
 {
-    // J7: the legacy XML .apz connection files.
+    // The legacy XML .apz connection files.
     public class LegacyConnectionTests : IDisposable
     {
         private readonly string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".apz");

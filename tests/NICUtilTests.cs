@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SelsaNix.Tests
 {
-    // J10: network adapters on Linux, read through a classic ifconfig and set through
+    // Network adapters on Linux, read through a classic ifconfig and set through
     // $ZALDENOR_DIR/host/changeip.sh, which tests/run.sh points at the stand-in in stubs/.
     public class NICUtilTests
     {

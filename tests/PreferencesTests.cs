@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SelsaNix.Tests
 {
-    // J6: user preferences kept in preferences.xml in the data folder.
+    // User preferences kept in preferences.xml in the data folder.
     public class PreferencesTests
     {
         [Fact]

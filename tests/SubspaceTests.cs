@@ -26,9 +26,9 @@ namespace SelsaNix.Tests
         }
     }
 
-    // J8 and J9 between a client-side and a guest-side SubspaceManager through the relay stand-in.
-    // Every manager of a process hears every message that any of them receives, so each case
-    // waits for its own.
+    // Messages and files between a client-side and a guest-side SubspaceManager through the relay
+    // stand-in. Every manager of a process hears every message that any of them receives, so each
+    // case waits for its own.
     public class SubspaceTests : IDisposable
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);

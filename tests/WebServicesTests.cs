@@ -24,7 +24,7 @@ using SoapHostInfo = SelsaNix.WebServiceCommunications.ZaldenorCenterClientServi
 
 namespace SelsaNix.Tests
 {
-    // J1: the Center REST API.
+    // The Center REST API.
     public class CenterApiTests
     {
         public CenterApiTests()
@@ -83,7 +83,7 @@ namespace SelsaNix.Tests
         }
     }
 
-    // J2: the Center SOAP services.
+    // The Center SOAP services.
     public class CenterSoapTests
     {
         private readonly ClientUtils utils = new ClientUtils { Url = new Uri(Stubs.Url, "Client/ClientUtils.asmx").ToString() };
@@ -122,7 +122,7 @@ namespace SelsaNix.Tests
         }
     }
 
-    // J3: finding a working host among addresses. The finder keeps what it found in static state,
+    // Finding a working host among addresses. The finder keeps what it found in static state,
     // so both cases sit in one class and hold whatever order they run in.
     public class HostFinderTests
     {
@@ -178,7 +178,7 @@ namespace SelsaNix.Tests
         }
     }
 
-    // J4: the host's session API. Client is one instance for the process, so its cases run in order
+    // The host's session API. Client is one instance for the process, so its cases run in order
     // in one class.
     public class HostSessionTests
     {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SelsaNix.Tests
 {
-    // J13: versions, four-part and three-part (semantic).
+    // Versions, four-part and three-part (semantic).
     public class ZaldenorVersionTests
     {
         [Fact]
