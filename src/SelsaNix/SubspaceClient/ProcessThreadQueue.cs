@@ -43,9 +43,9 @@ namespace SelsaNix.SubspaceClient
 
 		private static void Run()
 		{
-			Thread relayThread = new Thread(StartQueue);
-			relayThread.IsBackground = true;
-			relayThread.Start();
+			Thread queueThread = new Thread(StartQueue);
+			queueThread.IsBackground = true;
+			queueThread.Start();
 		}
 
 		private static void StartQueue()
@@ -57,11 +57,11 @@ namespace SelsaNix.SubspaceClient
 						if (currentThreads < maxConcurrentThreads) {
 							if (responses.Count > 0) {
 								var next = responses.Dequeue();
-								Thread relayThread = new Thread(Process);
-								relayThread.IsBackground = true;
-								relayThread.SetApartmentState(ApartmentState.STA);
-								relayThread.Priority = ThreadPriority.Lowest;
-								relayThread.Start(next);
+								Thread processThread = new Thread(Process);
+								processThread.IsBackground = true;
+								processThread.SetApartmentState(ApartmentState.STA);
+								processThread.Priority = ThreadPriority.Lowest;
+								processThread.Start(next);
 								++currentThreads;
 							} else {
 								log.Info("Queue is empty.");

@@ -226,10 +226,10 @@ namespace SelsaNix.SubspaceClient {
 
 		private void SendVersion()
 		{
-			bool shouldSendVersion = false;
+			bool transmitted = false;
 			long sleepTime = 1000;
 
-			while (!shouldSendVersion)
+			while (!transmitted)
 			{
 				try
 				{
@@ -245,7 +245,7 @@ namespace SelsaNix.SubspaceClient {
 					versionJson.Add(Commands.Version.ToString(), SubspaceVersion);
 					postItems.Add(new SimplePostItem("Value", JsonConvert.SerializeObject(versionJson)));	
 					post.PostData(ServerURL + transmissionPath, false, postItems).Close();
-					shouldSendVersion = true;
+					transmitted = true;
 				}				
 				catch (Exception e)
 				{
