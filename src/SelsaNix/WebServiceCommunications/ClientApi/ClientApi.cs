@@ -118,7 +118,7 @@ namespace SelsaNix.WebServiceCommunications.ClientApi
             if (response.StatusCode != HttpStatusCode.OK)
             {
                 Log.Error($"Response from Center API was not OK: {response.ErrorMessage} {response.Content}");
-                throw new HttpListenerException((int)response.StatusCode, $"Invalid response from Center API.");
+                throw new HttpListenerException((int)response.StatusCode, "Invalid response from Center API.");
             }
 
             return response;
